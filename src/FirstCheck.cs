@@ -45,9 +45,9 @@ namespace DataGateWayProject
                     // The window starts at 00:15 because each 15-minute row is stamped at the end
                     // of its interval. BETWEEN includes both ends.
                     cmd.Parameters.AddWithValue("@StartDate", Convert.ToDateTime(Date).ToString("yyyy-MM-dd 00:15:00"));
-                    // The end is always the midnight after the passed date, not after Date. For
-                    // 2024-03-02 00:00 the window runs from 03-01 00:15 to 03-03 00:00.
-                    cmd.Parameters.AddWithValue("@EndDate", Convert.ToDateTime(date).AddDays(1).ToString("yyyy-MM-dd 00:00:00"));
+                    // The end is the midnight after Date. For 2024-03-02 00:00 the window runs
+                    // from 03-01 00:15 to 03-02 00:00.
+                    cmd.Parameters.AddWithValue("@EndDate", Convert.ToDateTime(Date).AddDays(1).ToString("yyyy-MM-dd 00:00:00"));
                     cmd.Parameters.AddWithValue("@SiteId", Array[2]);
                     cmd.Parameters.AddWithValue("@FacilityTypeId", Array[3]);
                     cmd.Parameters.AddWithValue("@FacilityCode", Array[4]);

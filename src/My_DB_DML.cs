@@ -84,7 +84,7 @@ namespace DataGateWayProject
                     string id = item.Key;
                     float[] item_list = item.Value;
 
-                    if(item_list[7] != 7 || item_list[7] != 3) { 
+                    if(item_list[7] != 7 && item_list[7] != 3) { 
                     // The shared builder is cleared right after its text is taken, so each item
                     // starts from an empty statement.
                     sb_delete.Append("DELETE FROM ");
