@@ -236,13 +236,12 @@ class Handler(socketserver.BaseRequestHandler):
                 elif kind == 0x03:
                     try:
                         proc, params = read_rpc(data)
-                    except (ValueError, struct.error) as e:
-                        proc, params = None, str(e)
-                    if proc in (10, "sp_executesql") and params:
+                        if proc not in (10, "sp_executesql") or not params:
+                            raise ValueError("only sp_executesql is served")
                         named = {name.lstrip("@"): as_date(value) for name, value in params[2:]}
                         out += execute(params[0][1], named, True)
-                    else:
-                        out += error(params if isinstance(params, str) else "only sp_executesql is served") + done(0xFD, 2)
+                    except (ValueError, struct.error) as e:
+                        out += error(str(e)) + done(0xFD, 2)
                 else:
                     out += error("message type %d is not served by the stand-in" % kind) + done(0xFD, 2)
                 self.send(out)
