@@ -139,6 +139,8 @@ namespace DataGateWayProject
             FP.Start_progressBar();
 
             StreamReader sr = new StreamReader("SettingFile.csv", Encoding.GetEncoding("euc-kr"));
+            try
+            {
             while (sr.EndOfStream == false)
             {
                 // Each line needs a dotted four-part code in column 0 and an integer point type in
@@ -220,8 +222,13 @@ namespace DataGateWayProject
                 }
 
             }
-            
-            FP.Stop_progressBar();
+            }
+            finally
+            {
+                // Also when a line throws, the file is released and the progress bar closed.
+                sr.Close();
+                FP.Stop_progressBar();
+            }
         }
         
     }

@@ -16,10 +16,6 @@ namespace DataGateWayProject.Tests
         public GatewayTests(StandIn db)
         {
             this.db = db;
-            // Check_DailyData leaves its reader of SettingFile.csv open until it is collected: the
-            // program checks once a start, the tests many times in one process.
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
         }
 
         // Property 1 code 1 (average), 2 code 2 (sum), 3 code 3, 4 code 6 (inverse), 5 code 7.
@@ -117,6 +113,8 @@ namespace DataGateWayProject.Tests
                 db.Sql("INSERT INTO BemsMonitoringPointHistory15min VALUES(1, 2, 10, @p0, @p1, 8)", point, day + " 00:30:00.000");
             }
             new FirstCheck().Check_DailyData();
+            // The check has let go of SettingFile.csv, so it can be written again.
+            File.WriteAllText("SettingFile.csv", "");
 
             Assert.Equal(List(6), db.Values(RowsDay, 1, Today));
             Assert.Equal(List(12), db.Values(RowsDay, 2, Today));
