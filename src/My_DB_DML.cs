@@ -315,6 +315,10 @@ namespace DataGateWayProject
                         {
                             t = "INSERT INTO BemsMonitoringPointHistoryHourly(SiteId,FacilityTypeId,FacilityCode,PropertyId,CreatedDateTime,CurrentValue) VALUES(" +
                                 item_list[2] + ", " + item_list[3] + ", " + item_list[4] + ", " + item_list[5] + ", '" + now_time + "', " + Math.Round(item_list[12], 4, MidpointRounding.AwayFromZero) + ")";
+                            // A code 3 row for this hour may stand already from the minute 0 call, so
+                            // it is deleted first and the hour keeps one row.
+                            if (item_list[7] == 3)
+                                t = "DELETE FROM BemsMonitoringPointHistoryHourly WHERE SiteId = @SiteId AND FacilityTypeId = @FacilityTypeId AND FacilityCode = @FacilityCode AND PropertyId = @PropertyId AND CreatedDateTime = @NowHour " + t;
                         }
                         else
                         {
@@ -335,6 +339,11 @@ namespace DataGateWayProject
                     }
 
                         SqlCommand cmd = new SqlCommand(t, Conn);
+                        cmd.Parameters.AddWithValue("@SiteId", item_list[2]);
+                        cmd.Parameters.AddWithValue("@FacilityTypeId", item_list[3]);
+                        cmd.Parameters.AddWithValue("@FacilityCode", item_list[4]);
+                        cmd.Parameters.AddWithValue("@PropertyId", item_list[5]);
+                        cmd.Parameters.AddWithValue("@NowHour", now_time);
 
                         cmd.ExecuteNonQuery();
 

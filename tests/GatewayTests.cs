@@ -159,13 +159,16 @@ namespace DataGateWayProject.Tests
         [Fact]
         public void QuarterInsertsHourRowAt15AndUpdatesItAt30()
         {
-            StandIn.Device("AVG,1");
-            using (Form1 form = Start(AllCodes[0]))
+            StandIn.Device("AVG,1", "ACC,1");
+            using (Form1 form = Start(AllCodes[0], AllCodes[2]))
             {
                 db.Sql("DELETE FROM BemsMonitoringPointHistoryHourly");
-                StandIn.Device("AVG,10");
+                // Code 3 inserts its row for this hour at minute 0 already; minute 15 leaves one.
+                form.Quarter_Insert(0);
+                StandIn.Device("AVG,10", "ACC,5");
                 form.Quarter_Insert(15);
                 Assert.Equal(List(10), db.Values(RowsHour, 1, At(0)));
+                Assert.Equal(List(5), db.Values(RowsHour, 2, At(0)));
                 StandIn.Device("AVG,20");
                 form.Quarter_Insert(30);
                 Assert.Equal(List(20), db.Values(RowsHour, 1, At(0)));
