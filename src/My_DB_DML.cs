@@ -463,7 +463,8 @@ namespace DataGateWayProject
 
 
                     // A return inside this switch leaves the whole method, so items after the
-                    // current one get no daily update in that call.
+                    // current one get no daily update in that call. An item whose day has no
+                    // 15-minute rows is only skipped.
                     switch (Convert.ToInt32(item_list[7])) 
                     {
                         // Code 0 ends processing for all remaining items.
@@ -484,10 +485,10 @@ namespace DataGateWayProject
                             Up_Avg_sb.Clear();
 
                             // If the day has no 15-minute rows, the aggregate returns DBNull and
-                            // the method returns without updating.
+                            // this item is skipped without updating.
                             if (result0.GetType() != typeof(System.DBNull))
                                 result_d = (float)Convert.ToDouble(result0);
-                            else return;
+                            else { Conn.Close(); continue; }
 
                             Tmp1_sb.Append("UPDATE ");
                             Tmp1_sb.Append("BemsMonitoringPointHistoryDaily");
@@ -512,7 +513,7 @@ namespace DataGateWayProject
                             Up_Sum_sb.Clear();
                             if (result1.GetType() != typeof(System.DBNull))
                                 result_m = (float)Convert.ToDouble(result1);
-                            else return;
+                            else { Conn.Close(); continue; }
 
                             Tmp2_sb.Append("UPDATE ");
                             Tmp2_sb.Append("BemsMonitoringPointHistoryDaily");
@@ -559,7 +560,7 @@ namespace DataGateWayProject
                             Up_On_sb.Clear();
                             if (result2.GetType() != typeof(System.DBNull))
                                 result_e = (float)Convert.ToDouble(result2);
-                            else return;
+                            else { Conn.Close(); continue; }
 
                             Tmp4_sb.Append("UPDATE ");
                             Tmp4_sb.Append("BemsMonitoringPointHistoryDaily");
@@ -581,7 +582,7 @@ namespace DataGateWayProject
                             Up_Sum2_sb.Clear();
                             if (result3.GetType() != typeof(System.DBNull))
                                 result_c = (float)Convert.ToDouble(result3);
-                            else return;
+                            else { Conn.Close(); continue; }
 
                             Tmp5_sb.Append("UPDATE ");
                             Tmp5_sb.Append("BemsMonitoringPointHistoryDaily");

@@ -197,6 +197,22 @@ namespace DataGateWayProject.Tests
         }
 
         [Fact]
+        public void DayUpdateGoesOnPastAPointWithNoQuartersToday()
+        {
+            db.Config();
+            db.Sql("INSERT INTO BemsMonitoringPointHistoryDaily VALUES(1, 2, 10, 2, @p0, 0, 0, 0)", Today);
+            db.Sql("INSERT INTO BemsMonitoringPointHistory15min VALUES(1, 2, 10, 2, @p0, 4)", At(15));
+            // Point 1 (code 1) has no 15-minute rows today; point 2 (code 2) after it keeps its sum.
+            IDictionary<string, float[]> points = new SortedDictionary<string, float[]>();
+            points["AVG"] = new float[] { 0, 0, 1, 2, 10, 1, 0, 1, 0, 0, 0, 0, 0, 0 };
+            points["SUM"] = new float[] { 0, 0, 1, 2, 10, 2, 0, 2, 0, 0, 0, 0, 0, 0 };
+
+            new My_DB_DML().DB_Day_Update(points, 30, DateTime.Now.ToString("yyyy-MM-dd HH:00:00.000"));
+
+            Assert.Equal(List(4), db.Values(RowsDay, 2, Today));
+        }
+
+        [Fact]
         public void UpdateDayAtMidnightSumsOnlyTheDayBefore()
         {
             db.Config();
