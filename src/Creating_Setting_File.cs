@@ -45,6 +45,7 @@ namespace DataGateWayProject
                     }
                     catch (Exception ex)
                     {
+                        LFC.Log("DB 조회 에러 = " + ex);
                         cn.Close();
                     }
 
@@ -53,7 +54,8 @@ namespace DataGateWayProject
 
                 try
                 {
-                    WriteToStream(new StreamWriter(new FileStream("SettingFile.csv", FileMode.Create), Encoding.UTF8), ds.Tables[0], false, false);
+                    using (StreamWriter sw = new StreamWriter(new FileStream("SettingFile.csv", FileMode.Create), Encoding.UTF8))
+                        WriteToStream(sw, ds.Tables[0], false, false);
 
                 }
                 catch (Exception ex)
@@ -206,6 +208,7 @@ namespace DataGateWayProject
                     }
                     catch (Exception ex)
                     {
+                        LFC.Log("DB 조회 에러 = " + ex);
                         cn.Close();
                     }
 
@@ -214,7 +217,8 @@ namespace DataGateWayProject
 
                 try
                 {
-                    WriteToStream_TagSetFile(new StreamWriter(new FileStream("TagSetFile.csv", FileMode.Create), Encoding.UTF8), ds.Tables[0], false, false);
+                    using (StreamWriter sw = new StreamWriter(new FileStream("TagSetFile.csv", FileMode.Create), Encoding.UTF8))
+                        WriteToStream_TagSetFile(sw, ds.Tables[0], false, false);
 
                 }
                 catch (Exception ex)
