@@ -189,6 +189,9 @@ namespace DataGateWayProject
                         {
                             if (item_list[7] != 3)
                             {
+                                // A daily row that the start's first check wrote before 00:15 is
+                                // deleted first, so the day keeps one row.
+                                t = t + " DELETE FROM BemsMonitoringPointHistoryDaily WHERE SiteId = @SiteId AND FacilityTypeId = @FacilityTypeId AND FacilityCode = @FacilityCode AND PropertyId = @PropertyId AND CreatedDateTime = @NowDate ";
                                 // The daily INSERT is appended directly to the 15-minute INSERT,
                                 // so both run as one batch in a single ExecuteNonQuery.
                                 t = t +
@@ -204,6 +207,11 @@ namespace DataGateWayProject
                             log.Log(Convert.ToString(item_list[4]) + "." + Convert.ToString(item_list[5]) + "." + now_time + " = Insert Data = " + Math.Round(PropertyValue, 4, MidpointRounding.AwayFromZero));
                         }
                         SqlCommand cmd = new SqlCommand(t, Conn);
+                        cmd.Parameters.AddWithValue("@SiteId", item_list[2]);
+                        cmd.Parameters.AddWithValue("@FacilityTypeId", item_list[3]);
+                        cmd.Parameters.AddWithValue("@FacilityCode", item_list[4]);
+                        cmd.Parameters.AddWithValue("@PropertyId", item_list[5]);
+                        cmd.Parameters.AddWithValue("@NowDate", Convert.ToDateTime(now_time).ToString("yyyy-MM-dd 00:00:00.000"));
 
                         cmd.ExecuteNonQuery();
 
@@ -773,11 +781,17 @@ namespace DataGateWayProject
                             TmpEx2_sb.Append(",");
                             TmpEx2_sb.Append(Math.Round(PropertyValue, 4, MidpointRounding.AwayFromZero));
                             TmpEx2_sb.Append(")");
-                            INSERT_Daily = TmpEx2_sb.ToString();
+                            // As in DB_Min_Insert, a daily row from the start's first check is replaced.
+                            INSERT_Daily = " DELETE FROM BemsMonitoringPointHistoryDaily WHERE SiteId = @SiteId AND FacilityTypeId = @FacilityTypeId AND FacilityCode = @FacilityCode AND PropertyId = @PropertyId AND CreatedDateTime = @NowDate " + TmpEx2_sb.ToString();
                             TmpEx2_sb.Clear();
                         }
                     query = INSERT_15Min + INSERT_Daily;
                     SqlCommand cmd = new SqlCommand(query, Conn);
+                    cmd.Parameters.AddWithValue("@SiteId", item_list[2]);
+                    cmd.Parameters.AddWithValue("@FacilityTypeId", item_list[3]);
+                    cmd.Parameters.AddWithValue("@FacilityCode", item_list[4]);
+                    cmd.Parameters.AddWithValue("@PropertyId", item_list[5]);
+                    cmd.Parameters.AddWithValue("@NowDate", Convert.ToDateTime(now_time).ToString("yyyy-MM-dd 00:00:00.000"));
 
                     cmd.ExecuteNonQuery();
 
