@@ -112,26 +112,23 @@ namespace DataGateWayProject
         {
             Readini readini = new Readini();
             readini.ReadData();
-            return Convert.ToString("Data Source = " + readini.UserIP + "," + readini.UserPort +
+            return "Data Source = " + readini.UserIP + "," + readini.UserPort +
                                     "; Initial Catalog =" + readini.UserDB +
                                     "; Persist Security Info=True; User ID =" + readini.UserID +
-                                    "; Password =" + readini.UserPW);
+                                    "; Password =" + readini.UserPW;
         }
         public void Check_DailyData()
         {
             FirstCheck_Progressbar FP = new FirstCheck_Progressbar();
-            My_DB_DML MDD = new My_DB_DML();            
             ReturnValue rv = new ReturnValue();
             
-            string strcon = "";
-            string Date = "";            
             int Result = 0;            
             string[] line;
             string sql = "";
             DateTime dt = DateTime.Now;
             // Works out the hour and day keys once, so every point in the file is written under
             // the same timestamps even if the run crosses an hour.
-            int nowMin = int.Parse(dt.Minute.ToString());
+            int nowMin = dt.Minute;
             string nowHour = dt.ToString("yyyy-MM-dd HH:00:00.000");
             string nowDate = dt.ToString("yyyy-MM-dd 00:00:00.000");
             string strCon = MDD.ConnDBInfo();
@@ -157,13 +154,11 @@ namespace DataGateWayProject
                 Arr[7] = Convert.ToInt32(line[2]);
                
                 
-                strcon = MDD.ConnDBInfo();
-                Date = Convert.ToDateTime(nowHour).ToString("yyyy-MM-dd HH:00:00.000");
                 // Result (1 to 4) tells whether hourly and daily rows already exist, and that
                 // picks the statement below.
-                Result = rv.ExistValue(Date, strcon, Arr);
+                Result = rv.ExistValue(nowHour, strCon, Arr);
 
-                float[] DR = UpdateDay(Date, Arr);
+                float[] DR = UpdateDay(nowHour, Arr);
                 string UPDATE_Daily_Where = "WHERE SiteId = @SiteId AND FacilityTypeId = @FacilityTypeId AND FacilityCode = @FacilityCode AND PropertyId = @PropertyId ";
                 string Update_Daily = " UPDATE BemsMonitoringPointHistoryDaily";
                 Update_Daily += " SET DailyValue = @DailyValue"
