@@ -31,7 +31,6 @@ namespace DataGateWayProject
 
         StringBuilder Tmp8_sb = new StringBuilder();
         StringBuilder Tmp9_sb = new StringBuilder();
-        StringBuilder Tmp10_sb = new StringBuilder();
 
         StringBuilder TmpEx1_sb = new StringBuilder();
         StringBuilder TmpEx2_sb = new StringBuilder();
@@ -52,7 +51,6 @@ namespace DataGateWayProject
         /// </summary>
         public void DB_Min_Delete(IDictionary<string, float[]> MyDic, int NowMin)
         {
-            LogFileCreate log = new LogFileCreate();
             int minute = 0;
             string yes_time = "";
 
@@ -72,8 +70,6 @@ namespace DataGateWayProject
                 yes_time = today.ToString("yyyy-MM-dd HH:" + minute + ":00.000");
             }
 
-            string[] resultV = new string[8];
-
             // One connection is opened for the whole loop here, unlike the insert methods, which
             // open and close it per item.
             using (SqlConnection Conn = new SqlConnection(ConnDBInfo()))
@@ -81,7 +77,6 @@ namespace DataGateWayProject
                 Conn.Open();
                 foreach (KeyValuePair<string, float[]> item in MyDic)
                 {
-                    string id = item.Key;
                     float[] item_list = item.Value;
 
                     if(item_list[7] != 7 && item_list[7] != 3) { 
@@ -139,7 +134,6 @@ namespace DataGateWayProject
             // items use the previous quarter.
             string now_time = DateTime.Now.ToString("yyyy-MM-dd HH:" + NowMin + ":00.000");
 
-            string[] resultV = new string[8];
             string ConStr = ConnDBInfo();
 
             float PropertyValue = 0;
@@ -148,7 +142,6 @@ namespace DataGateWayProject
             {
                 foreach (KeyValuePair<string, float[]> item in MyDic)
                 {
-                    string id = item.Key;
                     float[] item_list = item.Value;
 
                     if (item_list[7] != 7)
@@ -228,10 +221,8 @@ namespace DataGateWayProject
         /// </summary>
         public void DB_Min_Insert_Now(IDictionary<string, float[]> MyDic, int NowMin)
         {
-            LogFileCreate log = new LogFileCreate();
             string now_time = DateTime.Now.ToString("yyyy-MM-dd HH:" + NowMin + ":00.000");
 
-            string[] resultV = new string[8];
             string ConStr = ConnDBInfo();
 
             float PropertyValue = 0;
@@ -240,7 +231,6 @@ namespace DataGateWayProject
             {
                 foreach (KeyValuePair<string, float[]> item in MyDic)
                 {
-                    string id = item.Key;
                     float[] item_list = item.Value;
 
                     if (item_list[7] != 7)
@@ -299,15 +289,10 @@ namespace DataGateWayProject
                 now_time = Hour;
             }
 
-            My_DB_DML my_DB_DML = new My_DB_DML();
-            ReturnValue rv = new ReturnValue();
-
-            my_DB_DML.ConnDBInfo();
             using (SqlConnection Conn = new SqlConnection(ConStr))
             {
                 foreach (KeyValuePair<string, float[]> item in MyDic)
                 {
-                    string id = item.Key;
                     float[] item_list = item.Value;
 
                     if (item_list[7] != 7)
@@ -371,8 +356,6 @@ namespace DataGateWayProject
             string now_date = "";
             string new_date = "";
             
-            float[] result00 = new float[] { 0, 0 };
-
             if (NowMin == 0)
             {
                 DateTime dt = Convert.ToDateTime(Hour);
@@ -421,10 +404,6 @@ namespace DataGateWayProject
                 now_date = dt.ToString("yyyy-MM-dd 00:00:00.000");
             }
 
-            My_DB_DML my_DB_DML = new My_DB_DML();
-            ReturnValue rv = new ReturnValue();
-
-            my_DB_DML.ConnDBInfo();
             using (SqlConnection Conn = new SqlConnection(ConStr))
             {
                 foreach (KeyValuePair<string, float[]> item in MyDic)
@@ -442,10 +421,8 @@ namespace DataGateWayProject
                     float result_m = 0;
                     float result_c = 0;
                     float result_e = 0;
-                    float result_de = 0;
 
 
-                    string id = item.Key;
                     float[] item_list = item.Value;
 
                     // Code 3 uses the hourly value at index 12. Other codes use the quarter slot
@@ -714,7 +691,6 @@ namespace DataGateWayProject
         {
             string query = "";
             string now_time = DateTime.Now.ToString("yyyy-MM-dd HH:" + NowMin + ":00.000");
-            string[] resultV = new string[8];
 
             float PropertyValue = 0;
 
@@ -722,7 +698,6 @@ namespace DataGateWayProject
             {
                 foreach (KeyValuePair<string, float[]> item in MyDic)
                 {
-                    string id = item.Key;
                     float[] item_list = item.Value;
 
                     // The connection is opened per item and closed at the end of each pass.
