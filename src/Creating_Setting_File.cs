@@ -10,8 +10,6 @@ namespace DataGateWayProject
     class Creating_Setting_File
     {
         string Dir = "";
-        string _strFile = "\\SettingFile";
-        Form1 F1 = new Form1();
         LogFileCreate LFC = new LogFileCreate();
 
 
@@ -22,7 +20,6 @@ namespace DataGateWayProject
           
             Dir = System.Environment.CurrentDirectory;   // 현재 실행 위치
             DirectoryInfo directoryInfo = new DirectoryInfo(Dir);
-            FileInfo File = new FileInfo(Dir + _strFile);
             if (directoryInfo.Exists)
             {
                 My_DB_DML MyDBdml = new My_DB_DML();
@@ -185,7 +182,6 @@ namespace DataGateWayProject
 
             Dir = System.Environment.CurrentDirectory;   // 현재 실행 위치
             DirectoryInfo directoryInfo = new DirectoryInfo(Dir);
-            FileInfo File = new FileInfo(Dir + _strFile);
             if (directoryInfo.Exists)
             {
                 My_DB_DML MyDBdml = new My_DB_DML();
