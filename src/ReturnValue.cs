@@ -5,7 +5,7 @@ namespace DataGateWayProject
 {
     class ReturnValue
     {
-        int[] reader = new int[2];
+        int[] counts = new int[2];
         /// <summary>
         /// Returns 1 if neither the hourly nor the daily row exists, 2 if only the daily row
         /// exists, 3 if only the hourly row exists, and 4 if both exist.
@@ -40,12 +40,12 @@ namespace DataGateWayProject
                     cmd.Parameters.AddWithValue("@FacilityCode", Arr[4]);
                     cmd.Parameters.AddWithValue("@PropertyId", Arr[5]);
                     conn.Open();
-                    reader[i] = Convert.ToInt32(cmd.ExecuteScalar());
+                    counts[i] = Convert.ToInt32(cmd.ExecuteScalar());
                     conn.Close();
-                    // This is re-run after each query, so reader[1] still holds a value from an
+                    // This is re-run after each query, so counts[1] still holds a value from an
                     // earlier call until the second pass overwrites it. Only the value after the
                     // last pass is returned.
-                    List_Count = ResultDataArr(reader);
+                    List_Count = ResultDataArr(counts);
                 }
                 
                 return List_Count;
